@@ -98,20 +98,20 @@ namespace ImageEdit {
         for(int i=0; i < (bmpWidth*bmpHeight); i++)
           {
             if(chan.ToLower() == "r") {
-              temp = vals[red[i]/128]/100.0;
+              temp = vals[Math.Max(0, red[i]/128)]/100.0;
               red[i] = (short)Math.Max(-32767.0, Math.Min((red[i]*temp), 32767.0));
             }
             else if(chan.ToLower() == "g") {
-              temp = vals[green[i]/128]/100.0;
+              temp = vals[Math.Max(0, green[i]/128)]/100.0;
               green[i] = (short)Math.Max(-32767.0, Math.Min((green[i]*temp), 32767.0));
             }
             else if(chan.ToLower() == "b") {
-              temp = vals[blue[i]/128]/100.0;
+              temp = vals[Math.Max(0, blue[i]/128)]/100.0;
               blue[i] = (short)Math.Max(-32767.0, Math.Min((blue[i]*temp), 32767.0));
             }
             else { //Master curve
               gray = (int)((red[i]*0.3)+(green[i]*0.59)+(blue[i]*0.11));
-              temp = vals[gray/128] / 100.0;
+              temp = vals[Math.Max(0, gray/128)] / 100.0;
               red[i] = (short)Math.Max(-32767.0, Math.Min((red[i]*temp), 32767.0));
               green[i] = (short)Math.Max(-32767.0, Math.Min((green[i]*temp), 32767.0));
               blue[i] = (short)Math.Max(-32767.0, Math.Min((blue[i]*temp), 32767.0));
@@ -551,7 +551,7 @@ namespace ImageEdit {
       for(int i=0; i<32768; i++)
         {
           temp = Math.Pow((i/32767.0), (1.0/gamma))*255;
-          linear_to_gamma[i] = (byte)temp;
+          linear_to_gamma[i] = (byte)(temp + 0.5);
         }
     }
 
