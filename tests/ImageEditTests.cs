@@ -165,10 +165,11 @@ public class ImageEditTests
     var px = new[] { D, Color.Black };
     var edit = Load(2, px);
     edit.Curve(vals, "r");
-    Expect(edit.GetImage("C"), 0, 0, Show((int)(32767 * 0.5)), 0, 128);
-    edit = Load(2, px);
-    edit.Curve(vals, "m"); // gray of D is below half: unchanged
-    ExpectEach(edit.GetImage("C"), px, v => v);
+    int half = Show((int)(32767 * 0.5));
+    Expect(edit.GetImage("C"), 0, 0, half, 0, 128);
+    edit = Load(2, Color.White, D);
+    edit.Curve(vals, "m"); // white halved, gray of D below half: kept
+    ExpectAll(edit.GetImage("C"), Color.FromArgb(half, half, half), D);
 
     edit = Load(2, px); // darkened values lie below zero
     edit.Brightness(-50);
@@ -184,11 +185,9 @@ public class ImageEditTests
     var px = new[] { w, w, w, w, Color.Black, w, w, Color.Black, w, w, w, w };
     var edit = Load(3, px);
     edit.Filter(new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1 }, 9);
-    Bitmap bm = edit.GetImage("C");
-    int blur = Show(7 * 32767 / 9);
-    for(int i = 0; i < px.Length; i++)
-      if(i == 4 || i == 7) Expect(bm, 1, i / 3, blur, blur, blur);
-      else Expect(bm, i % 3, i / 3, w);
+    int level = Show(7 * 32767 / 9);
+    var blur = Color.FromArgb(level, level, level);
+    ExpectAll(edit.GetImage("C"), w, w, w, w, blur, w, w, blur, w, w, w, w);
   }
 
   [Fact] // job 12
@@ -214,17 +213,16 @@ public class ImageEditTests
   [Fact] // job 14
   public void RotateRightAndLeft()
   {
-    var px = new[] { A, B, C, D, E, F }; // 3 wide, 2 high
-    var edit = Load(3, px);
+    var edit = Load(3, A, B, C, D, E, F);
     edit.RotateRight();
     Bitmap bm = edit.GetImage("C");
-    Assert.Equal(new Size(2, 3), bm.Size);
-    for(int i = 0; i < 6; i++) Expect(bm, 1 - i / 3, i % 3, px[i]);
-    edit = Load(3, px);
+    Assert.Equal(2, bm.Width);
+    ExpectAll(bm, D, A, E, B, F, C);
+    edit = Load(3, A, B, C, D, E, F);
     edit.RotateLeft();
     bm = edit.GetImage("C");
-    Assert.Equal(new Size(2, 3), bm.Size);
-    for(int i = 0; i < 6; i++) Expect(bm, i / 3, 2 - i % 3, px[i]);
+    Assert.Equal(2, bm.Width);
+    ExpectAll(bm, C, F, B, E, A, D);
   }
 
   [Fact] // job 15
