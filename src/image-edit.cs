@@ -392,9 +392,9 @@ namespace ImageEdit {
     {
       for(int i=0; i<(bmpWidth*bmpHeight); i++)
         {
-          red[i] = (short)(32767-red[i]);
-          green[i] = (short)(32767-green[i]);
-          blue[i] = (short)(32767-blue[i]);
+          red[i] = (short)Math.Min(32767-red[i], 32767);
+          green[i] = (short)Math.Min(32767-green[i], 32767);
+          blue[i] = (short)Math.Min(32767-blue[i], 32767);
         }
     }
     //  calculates RGB components from gamma-corrected values

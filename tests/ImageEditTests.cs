@@ -155,6 +155,10 @@ public class ImageEditTests
     edit.InvertImage();
     ExpectEach(edit.GetImage("C"), px, v => 32767 - v);
     Expect(edit.GetImage("C"), 0, 0, 0, 255, Show(32767 - Lin(128)));
+    edit = Load(1, Color.Black);
+    edit.Brightness(-50); // below black turns to white, not back to black
+    edit.InvertImage();
+    Expect(edit.GetImage("C"), 0, 0, Color.White);
   }
 
   [Fact] // job 10
