@@ -290,7 +290,7 @@ namespace ImageEdit {
               pixel = bptr + ofs2 + (i*3); // addr of current pixel
               *(pixel++) = 0;
               *(pixel++) = 0;
-              *(pixel++) = (byte)(linear_to_gamma[Math.Max(0, Math.Min((int)red[j], 32767))]);
+              *(pixel++) = linear_to_gamma[Math.Max(0, Math.Min((int)red[j], 32767))];
             }
           }
           bmp.UnlockBits(bmpdata);
@@ -306,7 +306,7 @@ namespace ImageEdit {
               j = i + mul; //indeces for image array
               pixel = bptr + ofs2 + (i*3); // addr of current pixel
               *(pixel++) = 0;
-              *(pixel++) = (byte)(linear_to_gamma[Math.Max(0, Math.Min((int)green[j], 32767))]);
+              *(pixel++) = linear_to_gamma[Math.Max(0, Math.Min((int)green[j], 32767))];
               *(pixel++) = 0 ;
             }
           }
@@ -322,7 +322,7 @@ namespace ImageEdit {
             for (int i=0; i<bmpWidth; i++) {
               j = i + mul; //indeces for image array
               pixel = bptr + ofs2 + (i*3); // addr of current pixel
-              *(pixel++) = (byte)(linear_to_gamma[Math.Max(0, Math.Min((int)blue[j], 32767))]);
+              *(pixel++) = linear_to_gamma[Math.Max(0, Math.Min((int)blue[j], 32767))];
               *(pixel++) = 0;
               *(pixel++) =  0;
             }
@@ -357,9 +357,9 @@ namespace ImageEdit {
           for(int m=0; m<bmpWidth; m++) {
             j=m+mul;
             pixel = bptr + l + (m*3);
-            *(pixel++) = (byte)(linear_to_gamma[Math.Max(0, Math.Min((int)blue[j], 32767))]);
-            *(pixel++) = (byte)(linear_to_gamma[Math.Max(0, Math.Min((int)green[j], 32767))]);
-            *(pixel++) = (byte)(linear_to_gamma[Math.Max(0, Math.Min((int)red[j], 32767))]);
+            *(pixel++) = linear_to_gamma[Math.Max(0, Math.Min((int)blue[j], 32767))];
+            *(pixel++) = linear_to_gamma[Math.Max(0, Math.Min((int)green[j], 32767))];
+            *(pixel++) = linear_to_gamma[Math.Max(0, Math.Min((int)red[j], 32767))];
           }
         }
       bmp.UnlockBits(bmpdata);
@@ -401,8 +401,8 @@ namespace ImageEdit {
     public unsafe void LoadImage(Bitmap bm)
     {
       bmp = bm;
-      bmpWidth = (int)(bmp.Width);
-      bmpHeight = (int)(bmp.Height);
+      bmpWidth = bmp.Width;
+      bmpHeight = bmp.Height;
 
       bmpdata = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb); // import image
       bptr = (byte *) bmpdata.Scan0;
