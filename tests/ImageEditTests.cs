@@ -5,7 +5,7 @@ using System.IO;
 using Xunit;
 using Editor = ImageEdit.ImageEdit;
 
-// One test a job of ../shared/JOBS.md, through ImageEdit as a caller uses it
+// Tests of ImageEdit, called as a caller calls it
 public class ImageEditTests
 {
   static readonly Color A = Color.FromArgb(60, 80, 160), B = Color.FromArgb(128, 200, 255),
@@ -45,7 +45,7 @@ public class ImageEditTests
       Expect(bm, i % bm.Width, i / bm.Width, Show(f(Lin(px[i].R))), Show(f(Lin(px[i].G))), Show(f(Lin(px[i].B))));
   }
 
-  [Fact] // job 1
+  [Fact]
   public void LoadedImageComesBackAsItWentIn()
   {
     var px = new[] { A, B, C, D, Color.White, Color.Black };
@@ -56,7 +56,7 @@ public class ImageEditTests
     ExpectAll(bm, px);
   }
 
-  [Fact] // job 2
+  [Fact]
   public void ChannelViewsShowOneChannelOrLuminance()
   {
     var edit = Load(1, A);
@@ -67,7 +67,7 @@ public class ImageEditTests
     Expect(edit.GetImage("l"), 0, 0, l, l, l);
   }
 
-  [Fact] // job 3
+  [Fact]
   public void SaveWritesEachFormatAndChannel()
   {
     var edit = Load(2, A, B, C, D);
@@ -91,7 +91,7 @@ public class ImageEditTests
     } finally { Directory.Delete(dir, true); }
   }
 
-  [Fact] // job 4
+  [Fact]
   public void BrightnessAddsPercentOfFullScale()
   {
     var px = new[] { A, Color.White };
@@ -102,7 +102,7 @@ public class ImageEditTests
     Expect(edit.GetImage("C"), 1, 0, Color.Black);
   }
 
-  [Fact] // job 5
+  [Fact]
   public void ContrastScalesAndHundredKeeps()
   {
     var px = new[] { A, B };
@@ -113,7 +113,7 @@ public class ImageEditTests
     ExpectEach(edit.GetImage("C"), px, v => (int)(v * 0.5));
   }
 
-  [Fact] // job 6
+  [Fact]
   public void HueScalesEachChannel()
   {
     var edit = Load(1, B);
@@ -121,7 +121,7 @@ public class ImageEditTests
     Expect(edit.GetImage("C"), 0, 0, 128, Show((int)(Lin(200) * 0.5)), 0);
   }
 
-  [Fact] // job 7
+  [Fact]
   public void SaturationKeepsGraysOrStrengthens()
   {
     var edit = Load(1, A);
@@ -136,7 +136,7 @@ public class ImageEditTests
     Expect(edit.GetImage("C"), 0, 0, l, l, l);
   }
 
-  [Fact] // job 8
+  [Fact]
   public void GrayScaleSetsEveryChannelToLuminance()
   {
     var edit = Load(2, A, D);
@@ -147,7 +147,7 @@ public class ImageEditTests
     Expect(bm, 1, 0, d, d, d);
   }
 
-  [Fact] // job 9
+  [Fact]
   public void InvertGivesNegative()
   {
     var px = new[] { D, A };
@@ -161,7 +161,7 @@ public class ImageEditTests
     Expect(edit.GetImage("C"), 0, 0, Color.White);
   }
 
-  [Fact] // job 10
+  [Fact]
   public void CurveScalesByLevelPercent()
   {
     var vals = new double[256];
@@ -182,7 +182,7 @@ public class ImageEditTests
     ExpectEach(edit.GetImage("C"), px, v => v - 16383);
   }
 
-  [Fact] // job 11
+  [Fact]
   public void FilterConvolvesInsideAndKeepsBorder()
   {
     var w = Color.White;
@@ -194,7 +194,7 @@ public class ImageEditTests
     ExpectAll(edit.GetImage("C"), w, w, w, w, blur, w, w, blur, w, w, w, w);
   }
 
-  [Fact] // job 12
+  [Fact]
   public void CropKeepsBothCorners()
   {
     var edit = Load(3, A, B, C, D, E, F);
@@ -204,7 +204,7 @@ public class ImageEditTests
     ExpectAll(bm, B, C, E, F);
   }
 
-  [Fact] // job 13
+  [Fact]
   public void FlipAndMirror()
   {
     var edit = Load(2, A, B, C, D);
@@ -214,7 +214,7 @@ public class ImageEditTests
     ExpectAll(edit.GetImage("C"), D, C, B, A);
   }
 
-  [Fact] // job 14
+  [Fact]
   public void RotateRightAndLeft()
   {
     var edit = Load(3, A, B, C, D, E, F);
@@ -229,7 +229,7 @@ public class ImageEditTests
     ExpectAll(bm, C, F, B, E, A, D);
   }
 
-  [Fact] // job 15
+  [Fact]
   public void ResizeScalesImage()
   {
     var edit = Load(2, A, A, A, A);
@@ -240,7 +240,7 @@ public class ImageEditTests
     Assert.Equal(new[] { 60, 80, 160 }, new[] { (int)c.R, (int)c.G, (int)c.B });
   }
 
-  [Fact] // job 16
+  [Fact]
   public void HistogramCountsLevels()
   {
     var edit = Load(2, A, A, B, Color.Black);
@@ -253,7 +253,7 @@ public class ImageEditTests
     Assert.Equal(1, l[Show(Gray(B))]);
   }
 
-  [Fact] // job 17
+  [Fact]
   public void HighestAndLowestInPercent()
   {
     var edit = Load(2, A, E);
@@ -263,7 +263,7 @@ public class ImageEditTests
     Assert.Equal(0, edit.Lowest());
   }
 
-  [Fact] // job 18
+  [Fact]
   public void GammaForLoadingAndShowing()
   {
     var bm = new Bitmap(1, 1);
@@ -277,7 +277,7 @@ public class ImageEditTests
     Expect(edit.GetImage("C"), 0, 0, 128, 128, 128);
   }
 
-  [Fact] // job 19
+  [Fact]
   public void UndoRestoresSavedImage()
   {
     var edit = Load(2, A, B, C, D);
